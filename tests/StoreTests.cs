@@ -5,12 +5,8 @@ using Xunit;
 
 namespace MelsaTia.Tests
 {
-    public class StoreTests : IDisposable
+    public class StoreTests : TempFolderTest
     {
-        readonly string folder = Path.Combine(Path.GetTempPath(), "belsabex-store-" + Guid.NewGuid().ToString("N"));
-
-        public void Dispose() { if (Directory.Exists(folder)) Directory.Delete(folder, true); }
-
         [Fact]
         public void SavedSettingsLoadBackWithProgressAndPin()
         {
@@ -18,7 +14,7 @@ namespace MelsaTia.Tests
             Store.SetPin(settings, "2468");
             settings.State.Due = true; settings.State.Correct = 3; settings.State.Remaining = 0;
             settings.State.Current = new Question { Mode = "add2", Max = 10, Equation = "3 + 4 = ?", Result = "7", Parts = new int[0] };
-            string path = Path.Combine(folder, "settings.dat");
+            string path = Path.Combine(Folder, "settings.dat");
             Store.Save(path, settings);
             Store.Save(path, settings);
 
@@ -31,6 +27,20 @@ namespace MelsaTia.Tests
             Assert.DoesNotContain("ChildName", raw);
             Assert.True(File.Exists(path + ".bak"));
             Assert.False(File.Exists(path + ".tmp"));
+        }
+
+        [Fact]
+        public void BrokenFileFallsBackToBackup()
+        {
+            string path = Path.Combine(Folder, "settings.dat");
+            var settings = new Settings { Minutes = 25 };
+            Store.Save(path, settings);
+            settings.Minutes = 30;
+            Store.Save(path, settings);
+            File.WriteAllText(path, "hỏng");
+            Assert.Equal(25, Updater.LoadSettings(path).Minutes);
+            File.WriteAllText(path + ".bak", "hỏng");
+            Assert.ThrowsAny<Exception>(() => Updater.LoadSettings(path));
         }
 
         [Fact]
