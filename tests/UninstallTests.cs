@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Linq;
 using Xunit;
 
 namespace MelsaTia.Tests
@@ -47,8 +46,8 @@ namespace MelsaTia.Tests
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Folder);
             try
             {
-                Directory.CreateDirectory(Uninstaller.InstallDirectory);
                 Assert.StartsWith(Folder, Uninstaller.InstallDirectory);
+                Directory.CreateDirectory(Uninstaller.InstallDirectory);
                 foreach (var token in new[] { "", "1234", Guid.NewGuid().ToString("N").Substring(1) + "z", Guid.NewGuid().ToString() })
                 {
                     File.WriteAllLines(Path.Combine(Uninstaller.InstallDirectory, "uninstall.request"), new[] { token, "1", Built });
