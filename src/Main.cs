@@ -20,10 +20,11 @@ namespace MelsaTia {
   using(var stream=Assembly.GetExecutingAssembly().GetManifestResourceStream("questions.json"))using(var reader=new StreamReader(stream))bank=Store.Json.Deserialize<List<Question>>(reader.ReadToEnd());
   if(args.Contains("--self-test"))return SelfTest(args.Last());
   // Explicit shutdown keeps the app alive while no window is open, since it normally lives in the
-  // tray. Unhandled UI exceptions are shown and marked handled instead of ending the process.
+  // tray; the demo has no tray, so it ends with its last window. Unhandled UI exceptions are shown
+  // and marked handled instead of ending the process.
   app=new Application{ShutdownMode=ShutdownMode.OnExplicitShutdown}; app.DispatcherUnhandledException+=(s,e)=>{e.Handled=true;MessageBox.Show(e.Exception.Message,"Bách Nhật");};
   if(args.Contains("--render")){Render(args.Last());return 0;}
-  if(testing){config=new Settings();engine=new Engine(config,bank);settings=new SettingsWindow(config,true,(s,d)=>{config=s;engine=new Engine(s,bank);config.State.Due=true;OpenLesson();},null);settings.Show();app.Run();return 0;}
+  if(testing){app.ShutdownMode=ShutdownMode.OnLastWindowClose;config=new Settings();engine=new Engine(config,bank);settings=new SettingsWindow(config,true,(s,d)=>{config=s;engine=new Engine(s,bank);config.State.Due=true;OpenLesson();},null);settings.Closed+=(s,e)=>settings=null;settings.Show();app.Run();return 0;}
   // Only one instance runs per mutex. Launches from startup or recovery exit silently when another
   // instance already holds it.
   mutex=new Mutex(false,Updater.AppMutexName);if(!Updater.TryAcquire(mutex,0)){if(!args.Contains("--recover")&&!args.Contains("--startup"))MessageBox.Show("Bách Nhật đang chạy. Mở biểu tượng ở khay hệ thống để vào phần phụ huynh.","Bách Nhật");mutex.Dispose();mutex=null;return 0;}
@@ -31,7 +32,7 @@ namespace MelsaTia {
   // A broken file falls back to the .bak copy. If both fail, the app stops rather than starting
   // with fresh settings, which would drop the PIN and progress.
   if(File.Exists(configPath)){try{config=Store.Load(configPath);}catch{try{config=Store.Load(configPath+".bak");}catch{MessageBox.Show("Không đọc được cấu hình đã lưu. Hãy nhờ phụ huynh kiểm tra file trong "+directory+". Ứng dụng chưa bắt đầu lượt mới.","Bách Nhật");return 2;}}}
-  SetupTray();if(args.Contains("--request-uninstall")&&config==null){MessageBox.Show("Chưa có bản cài đặt trong tài khoản Windows này.","Bách Nhật");return 0;}
+  SetupTray();if(args.Contains("--request-uninstall")&&config==null){tray.Dispose();MessageBox.Show("Chưa có bản cài đặt trong tài khoản Windows này.","Bách Nhật");return 0;}
   if(config==null){config=new Settings();ShowSettings(true);}else{engine=new Engine(config,bank);if(config.State.Due)OpenLesson();}
   clock=new DispatcherTimer{Interval=TimeSpan.FromSeconds(1)};clock.Tick+=Tick;
   // Locking, switching sessions or a power change restarts the stopwatch, so time spent away is
