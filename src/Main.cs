@@ -9,7 +9,7 @@ namespace MelsaTia {
   [STAThread] public static int MainEntry(string[] args) {
    testing=args.Contains("--demo")||args.Contains("--self-test")||args.Contains("--render"); try {
    if(!testing&&!args.Contains("--uninstall-worker")&&!args.Contains("--request-uninstall")&&!Recovery.MayStart(directory,args.Contains("--recover")))return 0;
-   if(args.Contains("--uninstall-worker")){var wr=Uninstaller.Run(args.Last());MessageBox.Show(wr.Count==0?"Đã gỡ Bách Nhật khỏi máy. Tự khởi động, lối tắt, PIN và tiến độ đã được xóa.":"Đã chạy trình gỡ.\n\n"+string.Join("\n",wr),"Bách Nhật • Gỡ ứng dụng");return wr.Count==0?0:2;}
+   if(args.Contains("--uninstall-worker")){var failures=Uninstaller.Run(args.Last());MessageBox.Show(failures.Count==0?"Đã gỡ Bách Nhật khỏi máy. Tự khởi động, lối tắt, PIN và tiến độ đã được xóa.":"Đã chạy trình gỡ.\n\n"+string.Join("\n",failures),"Bách Nhật • Gỡ ứng dụng");return failures.Count==0?0:2;}
   if(!testing)Updater.WaitForParent(args);
   string uninstallEventName=@"Local\BelsaBex-Uninstall-"+Environment.UserName;
   // This asks a running instance to uninstall. If no instance is running, the process carries on

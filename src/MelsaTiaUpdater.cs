@@ -85,19 +85,19 @@ namespace MelsaTia
         /// </summary>
         public static UpdateRequest ReadRequest(string directory, Version runningVersion)
         {
-            var json = Store.Json.Deserialize<UpdateRequest>(System.IO.File.ReadAllText(System.IO.Path.Combine(directory, "update.request")));
-            if (json == null || string.IsNullOrEmpty(json.Token) || json.Token.Length != 32 || !System.Linq.Enumerable.All(json.Token, System.Uri.IsHexDigit) ||
-                string.IsNullOrEmpty(json.Source) || !System.IO.File.Exists(json.Source))
+            var request = Store.Json.Deserialize<UpdateRequest>(System.IO.File.ReadAllText(System.IO.Path.Combine(directory, "update.request")));
+            if (request == null || string.IsNullOrEmpty(request.Token) || request.Token.Length != 32 || !System.Linq.Enumerable.All(request.Token, System.Uri.IsHexDigit) ||
+                string.IsNullOrEmpty(request.Source) || !System.IO.File.Exists(request.Source))
                 throw new System.IO.IOException("Yêu cầu cập nhật chưa hợp lệ.");
             // The source must be the same assembly and product, strictly newer than the running
             // copy, and its version and hash must still equal what the requester recorded, so a
             // file swapped after the request is refused.
-            var actual = Updater.VersionOf(json.Source);
-            if (System.Reflection.AssemblyName.GetAssemblyName(json.Source).Name != "BelsaBex" ||
-                    System.Diagnostics.FileVersionInfo.GetVersionInfo(json.Source).ProductName != "Bách Nhật PC" ||
-                        actual <= runningVersion || actual.ToString() != json.Version || Hash(json.Source) != json.Hash)
+            var actual = Updater.VersionOf(request.Source);
+            if (System.Reflection.AssemblyName.GetAssemblyName(request.Source).Name != "BelsaBex" ||
+                    System.Diagnostics.FileVersionInfo.GetVersionInfo(request.Source).ProductName != "Bách Nhật PC" ||
+                        actual <= runningVersion || actual.ToString() != request.Version || Hash(request.Source) != request.Hash)
                 throw new System.IO.IOException("File cập nhật chưa đúng hoặc đã thay đổi.");
-            return json;
+            return request;
         }
 
         /// <summary>
@@ -136,13 +136,13 @@ namespace MelsaTia
             {
                 throw new System.IO.IOException("Bản PC 1.1.x đang chạy chưa hỗ trợ chuyển sang bản mới tự động. Lần này, hãy mở Phụ huynh bằng PIN → Dừng ứng dụng hôm nay, rồi mở lại file mới. Từ bản 1.2 trở đi, các lần nâng cấp tiếp theo sẽ tự thay bản đang chạy.");
             }
-            var token = new UpdateRequest { Token = Guid.NewGuid().ToString("N"), Source = System.IO.Path.GetFullPath(source),
+            var update = new UpdateRequest { Token = Guid.NewGuid().ToString("N"), Source = System.IO.Path.GetFullPath(source),
                 Version = Updater.VersionOf(source).ToString(), Hash = Updater.Hash(source) };
             try
             {
                 // The request file must be complete before the event is signalled, since the
                 // listener reads it on wake.
-                System.IO.File.WriteAllText(System.IO.Path.Combine(directory, "update.request"), Store.Json.Serialize(token));
+                System.IO.File.WriteAllText(System.IO.Path.Combine(directory, "update.request"), Store.Json.Serialize(update));
                 request.Set();
                 var timer = Stopwatch.StartNew();
                 while (timer.ElapsedMilliseconds < timeoutMilliseconds)
@@ -153,7 +153,7 @@ namespace MelsaTia
                     {
                         try
                         {
-                            var reply = ReadReply(directory, token.Token);
+                            var reply = ReadReply(directory, update.Token);
                             // If the old copy reported its process id, wait for that process to
                             // end too, so the installed file is free to be replaced.
                             if (reply != null && reply.ProcessId > 0 && reply.ProcessId != Process.GetCurrentProcess().Id)
@@ -171,7 +171,7 @@ namespace MelsaTia
                     }
                     // Any reply other than "ready" carries the running copy's refusal, which ends
                     // the wait early.
-                    var failure = ReadReply(directory, token.Token);
+                    var failure = ReadReply(directory, update.Token);
                     if (failure != null && failure.Status != "ready") throw new InvalidOperationException(failure.Message);
                 }
                 throw new System.IO.IOException("Bản đang chạy chưa đóng kịp. Cài đặt và tiến độ vẫn được giữ. Hãy đóng phần phụ huynh rồi mở lại file mới.");
