@@ -82,9 +82,8 @@ namespace MelsaTia {
    feedback=Ui.Text("Điền đáp án rồi bấm ✓",18,"#647598");feedback.Width=750;feedback.HorizontalAlignment=HorizontalAlignment.Left;feedback.TextAlignment=TextAlignment.Center;root.Children.Add(feedback);
    // The comparison pad holds a single row of three signs; the number pad is a 3x4 grid.
    keypad=new UniformGrid{Columns=3,Rows=q.Mode=="compare"?1:4,Width=q.Mode=="compare"?660:600,Height=q.Mode=="compare"?100:280,HorizontalAlignment=HorizontalAlignment.Left,Margin=new Thickness(q.Mode=="compare"?45:75,5,0,0)};root.Children.Add(keypad);
-   // The sign is copied into a local so each button's closure keeps its own symbol, and choosing a
-   // sign submits straight away.
-   if(q.Mode=="compare") foreach(var sign in new[]{"<","=",">"}) { var button=sign;keypad.Children.Add(Ui.Button(sign,()=>{answer=button;Submit();},"#E3F4EF","#194D6B",40)); }
+   // Choosing a sign submits straight away.
+   if(q.Mode=="compare") foreach(var sign in new[]{"<","=",">"}) { keypad.Children.Add(Ui.Button(sign,()=>{answer=sign;Submit();},"#E3F4EF","#194D6B",40)); }
    else { var keys=new[]{"1","2","3","4","5","6","7","8","9","←","0","✓"}; for(int i=0;i<keys.Length;i++) {var key=keys[i];var btn=Ui.Button(key,()=>Press(key),key=="✓"?"#36BE85":key=="←"?"#E3E9F1":i%3==0?"#FFF0CE":i%3==1?"#DFF6EE":"#FFE7F0",key=="✓"?"#FFFFFF":"#194D6B",34);btn.Padding=new Thickness(8,3,8,3);keypad.Children.Add(btn);} }
   }
 
