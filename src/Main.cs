@@ -1,4 +1,4 @@
-using System; using System.Collections.Generic; using System.Diagnostics; using System.IO; using System.Linq; using System.Runtime.InteropServices; using System.Threading; using System.Windows; using System.Windows.Controls; using System.Windows.Input; using System.Windows.Media; using TextBox=System.Windows.Controls.TextBox; using System.Windows.Media.Animation; using System.Windows.Interop; using System.Windows.Media.Imaging; using System.Windows.Threading; using Microsoft.Win32; using System.Reflection;
+using System; using System.Collections.Generic; using System.Diagnostics; using System.IO; using System.Linq; using System.Runtime.InteropServices; using System.Threading; using System.Windows; using System.Windows.Controls; using System.Windows.Input; using System.Windows.Interop; using System.Windows.Media.Imaging; using System.Windows.Threading; using Microsoft.Win32; using System.Reflection;
 namespace MelsaTia {
  public class Main {
   static readonly string directory=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"BelsaBex");

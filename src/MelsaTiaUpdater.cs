@@ -1,11 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
-using System.IO;
-using System.Security.Cryptography;
 using System.Threading;
-using System.Windows;
-using Microsoft.Win32;
 
 namespace MelsaTia
 {
