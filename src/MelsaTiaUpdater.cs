@@ -88,7 +88,7 @@ namespace MelsaTia
             // The source must be the same assembly and product, strictly newer than the running
             // copy, and its version and hash must still equal what the requester recorded, so a
             // file swapped after the request is refused.
-            var actual = Updater.VersionOf(request.Source);
+            var actual = VersionOf(request.Source);
             if (System.Reflection.AssemblyName.GetAssemblyName(request.Source).Name != "BelsaBex" ||
                     System.Diagnostics.FileVersionInfo.GetVersionInfo(request.Source).ProductName != "Bách Nhật PC" ||
                         actual <= runningVersion || actual.ToString() != request.Version || Hash(request.Source) != request.Hash)
@@ -133,7 +133,7 @@ namespace MelsaTia
                 throw new System.IO.IOException("Bản PC 1.1.x đang chạy chưa hỗ trợ chuyển sang bản mới tự động. Lần này, hãy mở Phụ huynh bằng PIN → Dừng ứng dụng hôm nay, rồi mở lại file mới. Từ bản 1.2 trở đi, các lần nâng cấp tiếp theo sẽ tự thay bản đang chạy.");
             }
             var update = new UpdateRequest { Token = Guid.NewGuid().ToString("N"), Source = System.IO.Path.GetFullPath(source),
-                Version = Updater.VersionOf(source).ToString(), Hash = Updater.Hash(source) };
+                Version = VersionOf(source).ToString(), Hash = Hash(source) };
             try
             {
                 // The request file must be complete before the event is signalled, since the
@@ -145,7 +145,7 @@ namespace MelsaTia
                 {
                     // Getting the app gate means the running copy let it go; on return the caller
                     // owns it and must release it.
-                    if (Updater.TryAcquire(appGate, 100))
+                    if (TryAcquire(appGate, 100))
                     {
                         try
                         {
@@ -196,7 +196,7 @@ namespace MelsaTia
             using (var upgrade = new Mutex(false, "Local\\BelsaBex-Upgrade-" + System.Environment.UserName))
             {
                 // A second launch during an update fails at once rather than queuing.
-                if (!Updater.TryAcquire(upgrade, 0)) throw new System.IO.IOException("Một bản cập nhật Bách Nhật đang chạy. Vui lòng chờ rồi mở bản đã cài.");
+                if (!TryAcquire(upgrade, 0)) throw new System.IO.IOException("Một bản cập nhật Bách Nhật đang chạy. Vui lòng chờ rồi mở bản đã cài.");
                 try
                 {
                 // Hold the app gate across the version check and the settings cutover.
@@ -206,10 +206,10 @@ namespace MelsaTia
                     {
                         // Acquiring with zero wait tests whether the app is running; running=true
                         // means this process holds the gate.
-                        var running = Updater.TryAcquire(gate, 0);
+                        var running = TryAcquire(gate, 0);
                         try
                         {
-                            if (Updater.VersionOf(locations.Source) <= Updater.VersionOf(installed))
+                            if (VersionOf(locations.Source) <= VersionOf(installed))
                             {
                                 // Same or older build: pass only if no copy is running, so the
                                 // installed one gets launched below.
@@ -224,7 +224,7 @@ namespace MelsaTia
                                     // release it.
                                     running = true;
                                 }
-                                Updater.Apply(locations, startup, registration);
+                                Apply(locations, startup, registration);
                             }
                         }
                         finally { if (running) gate.ReleaseMutex(); }
@@ -233,12 +233,12 @@ namespace MelsaTia
                 catch
                 {
                     // A live old app may have won the race and quietly exited; restore it rather than turning this helper into a no-op.
-                    if (System.IO.File.Exists(installed) && Updater.VersionOf(installed) > new Version(0, 0, 0, 0))
+                    if (System.IO.File.Exists(installed) && VersionOf(installed) > new Version(0, 0, 0, 0))
                     {
                         try
                         {
                             using (var gate = new Mutex(false, AppMutexName))
-                                if (Updater.TryAcquire(gate, 0))
+                                if (TryAcquire(gate, 0))
                                 {
                                     gate.ReleaseMutex();
                                     Process.Start(new ProcessStartInfo(installed) { UseShellExecute = false, CreateNoWindow = true });
@@ -361,7 +361,7 @@ namespace MelsaTia
             // gone counts as exited.
             try { using (var process = Process.GetProcessById(id)) if (!process.WaitForExit(30000)) throw new System.IO.IOException("Ứng dụng vẫn đang chạy. Hãy dừng bằng PIN rồi gỡ lại."); }
             catch (ArgumentException) { }
-            return Uninstaller.Remove(new RemovalPlan {
+            return Remove(new RemovalPlan {
                 Directory = installRoot, AllowedDirectory = InstallDirectory,
                 DesktopLink = System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.DesktopDirectory), "Bách Nhật - Học Toán.lnk"),
                 StartMenuLink = System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.Programs), "Bách Nhật - Học Toán.lnk")
